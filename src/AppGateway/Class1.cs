@@ -90,10 +90,7 @@ namespace AppGateway
             catch (TimeoutException e)
             {
                 InicializaServer();
-                ldataOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (ldataOut == null) { return DBNull.Value; }
-                else { return ldataOut; }
+                throw new COMException(e.GetType().FullName + Message);
             }
             catch (Exception e)
             {
@@ -564,11 +561,7 @@ namespace AppGateway
             catch (TimeoutException e)
             {
                 InicializaServer();
-                object[] lData_in = (object[])pDataIN;
-                object[] lData_out;
-                int lResult = com.EjecutarSQL(lData_in, out lData_out, out pStError);
-                pDataOUT = (object)lData_out;
-                return lResult;
+                throw new COMException(e.GetType().FullName + "  " + Message);
             }
             catch (Exception e)
             {

@@ -1,12 +1,17 @@
 using AppGateway;
 using AppServer;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.ServiceModel.Dispatcher;
+using System.Threading;
 using Xunit;
 
 namespace AppGateway.Tests
@@ -66,6 +71,32 @@ namespace AppGateway.Tests
             return filas;
         }
 
+        // El servidor procesa cada llamada y tarda 2 s en responder; el canal del cliente espera 1 s
+        private class RespuestaLenta : IDispatchMessageInspector
+        {
+            public List<string> Recibidas = new List<string>();
+
+            public object AfterReceiveRequest(ref Message request, IClientChannel channel, InstanceContext instanceContext)
+            {
+                Recibidas.Add(request.Headers.Action.Split('/').Last());
+                return null;
+            }
+
+            public void BeforeSendReply(ref Message reply, object correlationState)
+            {
+                Thread.Sleep(2000);
+            }
+        }
+
+        private RespuestaLenta Lento(ComServiceClient cliente)
+        {
+            RespuestaLenta lenta = new RespuestaLenta();
+            host.ChannelDispatchers.Cast<ChannelDispatcher>().Single().Endpoints[0].DispatchRuntime.MessageInspectors.Add(lenta);
+            object canal = typeof(ComServiceClient).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(cliente);
+            ((IContextChannel)canal).OperationTimeout = TimeSpan.FromSeconds(1);
+            return lenta;
+        }
+
         [Fact]
         public void ProgramLogin_IniciaSesionYDevuelveElErrorDelServidor()
         {
@@ -100,6 +131,10 @@ namespace AppGateway.Tests
             delta = new object[] { new object[] { 2, "dos" }, "malo" };
             Assert.Equal(new object[] { "malo" }, (object[])cliente.AS_ApplyUpdates("Aplicar", delta, -1, out errores, ref ownerData));
             Assert.Equal(1, errores);
+
+            RespuestaLenta lenta = Lento(cliente);
+            Assert.Throws<COMException>(() => cliente.AS_ApplyUpdates("Aplicar", delta, -1, out errores, ref ownerData));
+            Assert.Equal(1, lenta.Recibidas.Count(a => a == "AS_ApplyUpdates"));
         }
 
         [Fact]
@@ -207,6 +242,10 @@ namespace AppGateway.Tests
             Assert.Equal(new object[] { new object[] { 1, "uno" } }, (object[])salida);
             Assert.Equal(1, cliente.EjecutarSQL(new object[] { "DROP TABLE Consulta" }, out salida, out error));
             Assert.Equal("Sentencia no soportada", error);
+
+            RespuestaLenta lenta = Lento(cliente);
+            Assert.Throws<COMException>(() => cliente.EjecutarSQL(new object[] { "SELECT * FROM Consulta" }, out salida, out error));
+            Assert.Equal(1, lenta.Recibidas.Count(a => a == "EjecutarSQL"));
         }
 
         [Fact]
