@@ -1,5 +1,5 @@
 // Stand-in for the interop assembly of the Delphi MIDAS type library (midas.dll), which no registry serves:
-// only the IAppServer members that AppGateway.ComServiceClient implements, with the signatures Class1.cs gives them.
+// only the IAppServer members that AppGateway.ComServiceClient implements, with the signatures ComServiceClient.cs gives them.
 namespace Midas
 {
     public interface IAppServer
