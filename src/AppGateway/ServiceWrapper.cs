@@ -11,12 +11,12 @@ namespace KactusDiscovery
     {
         public T Channel { get; private set; }
 
-        // valueA: servidor de aplicaciones como host:puerto; valueB: nombre del servicio
-        public ServiceWrapper(string valueA, string valueB)
+        // servidor: servidor de aplicaciones como host:puerto; servicio: nombre del servicio
+        public ServiceWrapper(string servidor, string servicio)
         {
             ChannelFactory<T> factory = new ChannelFactory<T>(
                 new NetTcpBinding(SecurityMode.None),
-                new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+                new EndpointAddress("net.tcp://" + servidor + "/" + servicio));
             AplicaTiposConocidos(factory.Endpoint);
             Channel = factory.CreateChannel();
         }
