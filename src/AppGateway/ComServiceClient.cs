@@ -335,7 +335,7 @@ namespace AppGateway
                 object[] lData_in = (object[])p_data_in;
                 object[] lData_out;
                 int lResul = com.ProgramLogin(lData_in, out lData_out, out p_txtError);
-                p_data_out = (object)lData_out;
+                p_data_out = lData_out;
                 return lResul;
             }
             catch (FaultException e)
@@ -376,7 +376,7 @@ namespace AppGateway
             {
                 object[] lData_out;
                 int lResul = com.Generic(lpData, out lData_out);
-                pDataOUT = (object)lData_out;
+                pDataOUT = lData_out;
                 return lResul;
             }
             catch (FaultException e)
@@ -458,7 +458,7 @@ namespace AppGateway
                 object[] lData_in = (object[])pArrPrograma;
                 object[] lpData_out;
                 com.BuscarPathProgramaArreglo(lData_in, pStParams, pStTipUsua, pStCodUsua, out lpData_out);
-                pDataOUT = (object)lpData_out;
+                pDataOUT = lpData_out;
             }
             catch (FaultException e)
             {
@@ -485,8 +485,7 @@ namespace AppGateway
             try
             {
                 object[] lData_in = (object[])pDataIN;
-                int lResult = com.GenerarRMT(lData_in);
-                return lResult;
+                return com.GenerarRMT(lData_in);
             }
             catch (FaultException e)
             {
@@ -542,7 +541,7 @@ namespace AppGateway
                 object[] lData_in = (object[])pDataIN;
                 object[] lData_out;
                 int lResult = com.EjecutarSQL(lData_in, out lData_out, out pStError);
-                pDataOUT = (object)lData_out;
+                pDataOUT = lData_out;
                 return lResult;
             }
             catch (FaultException e)
@@ -555,7 +554,7 @@ namespace AppGateway
                 object[] lData_in = (object[])pDataIN;
                 object[] lData_out;
                 int lResult = com.EjecutarSQL(lData_in, out lData_out, out pStError);
-                pDataOUT = (object)lData_out;
+                pDataOUT = lData_out;
                 return lResult;
             }
             catch (TimeoutException e)
