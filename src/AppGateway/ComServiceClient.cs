@@ -3,7 +3,6 @@ using AppGateway.ServiceReference;
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
-using System.Diagnostics.Contracts;
 
 namespace AppGateway
 {
@@ -79,7 +78,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 ldataOut = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -141,14 +140,14 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 ldataOut = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref lparams, ref OwnerData);
                 Params = "";
                 return ldataOut;
             }
-            catch (TimeoutException e)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 ldataOut = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref lparams, ref OwnerData);
@@ -181,7 +180,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, ldata);
@@ -206,7 +205,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -231,7 +230,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -256,7 +255,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -548,7 +547,7 @@ namespace AppGateway
             {
                 throw new COMException(e.Message);
             }
-            catch (CommunicationException e)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 object[] lData_in = (object[])pDataIN;
